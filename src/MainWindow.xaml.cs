@@ -94,7 +94,7 @@ namespace ePub_Quick_Rename_Tool_WPF
         private void btnLoad_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dlgLoad = new OpenFileDialog();
-            dlgLoad.Filter = "epub files (*.epub)|*.epub|license files (*.license)|*.license";
+            dlgLoad.Filter = "e-book files (*.epub;*.azw3;*.mobi;*.pdf)|*.epub;*.azw3;*.mobi;*.pdf|license files (*.license)|*.license";
             dlgLoad.RestoreDirectory = true;
             dlgLoad.Multiselect = true;  
     
@@ -155,7 +155,8 @@ namespace ePub_Quick_Rename_Tool_WPF
                         break;
                  }
 
-                // Files already in the list, compared by full path, are not added a second time.
+                // Files already in the list, compared by full path, are not added a second time,
+                // nor is a file that no reader filled in (a license, a failed read, another type).
                 bool bExist = false;
                 foreach (epubMeta b in lvBoooks.Items)
                 {
@@ -165,7 +166,7 @@ namespace ePub_Quick_Rename_Tool_WPF
                         break;
                     }
                 }
-                if (!bExist) lvBoooks.Items.Add(book);
+                if (!bExist && book.FileName != "") lvBoooks.Items.Add(book);
 
                 // A valid license is stored in the registry and the method returns at once, so any
                 // files after it in the same batch are not loaded.
@@ -335,15 +336,15 @@ namespace ePub_Quick_Rename_Tool_WPF
                     string[] authorparts = author.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                     // Keep first name: "Anna Maria Smith" becomes "Anna M.S.". A single-word
-                    // author becomes "Anna " with a trailing space.
+                    // author stays that word.
                     if (rbFirst.IsChecked == true)
                     {
-                        author = authorparts[0] + " ";
+                        author = authorparts[0] + (authorparts.Length > 1 ? " " : "");
                         for (int i = 1; i < authorparts.Length; i++)
                             author += authorparts[i].Substring(0, 1) + ".";
                     }
                     // Keep last name: "Anna Maria Smith" becomes "A.M. Smith". A single-word
-                    // author becomes " Smith" with a leading space.
+                    // author stays that word.
                     if (rbLast.IsChecked == true)
                     {
                         author = "";
@@ -351,7 +352,7 @@ namespace ePub_Quick_Rename_Tool_WPF
                         {
                             author += authorparts[i].Substring(0, 1) + ".";
                         }
-                        author += " " + authorparts[authorparts.Length - 1];
+                        author += (authorparts.Length > 1 ? " " : "") + authorparts[authorparts.Length - 1];
                     }
                 }
             }
@@ -647,11 +648,11 @@ namespace ePub_Quick_Rename_Tool_WPF
                     {
                         book.Error = "";
                         string oldName = book.FileName;
-                        // The series folder must exist before File.Move, which does not create
-                        // missing folders.
-                        if ((chkCreateFolder.IsChecked==true) && !Directory.Exists(Path.GetDirectoryName(oldName)+"\\"+FolderSegment(book.Series)))
-                            Directory.CreateDirectory(Path.GetDirectoryName(oldName) + "\\" + FolderSegment(book.Series));
                         newName = getNewName(book);
+                        // The folder the new name lies in (series, then series number) must exist
+                        // before File.Move, which does not create missing folders.
+                        if (chkCreateFolder.IsChecked==true)
+                            Directory.CreateDirectory(Path.GetDirectoryName(newName));
                         File.Move(oldName, newName);
                         book.File = Path.GetFileName(newName);
                         book.FileName = newName;

@@ -63,9 +63,8 @@ namespace ePub_Quick_Rename_Tool_WPF
 
 
                         mymeta.Published = p;
-                        // Throws ArgumentOutOfRangeException when the date text is shorter than 4
-                        // characters.
-                        mymeta.Year = p.Substring(0, 4);
+                        // Dates shorter than 4 characters keep Published but leave Year empty.
+                        if (p.Length >= 4) mymeta.Year = p.Substring(0, 4);
                     }
 
                     // This searches the whole document, not just DocumentElement. If several tags
@@ -524,7 +523,8 @@ public static epubMeta readPdfMetaData(String filename)
 
 /// <summary>
 /// Returns yyyy-MM-dd for PDF dates such as "D:20150301120000+01'00'". The apostrophes are removed
-/// so zzz can read "+0100". Anything it cannot parse is returned unchanged.
+/// so zzz can read "+0100"; other forms ("Z", "Z00'00'", no seconds) are read from the date part.
+/// Anything it cannot parse is returned unchanged.
 /// </summary>
 private static string ParseDate(string strValue)
 {
@@ -544,13 +544,14 @@ private static string ParseDate(string strValue)
         {
             try
             {
-                // Try format without timezone
-                myDate = DateTimeOffset.ParseExact(dateStr, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+                // Only the date is returned, so the time and zone after the first 8 digits are
+                // not needed.
+                myDate = DateTimeOffset.ParseExact(dateStr.Substring(0, 8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
-                // Values without seconds, or with a trailing "Z", fail both formats and are
-                // returned with the "D:" prefix still present.
+                // Values shorter than a full date (D:YYYY, D:YYYYMM) are returned with the "D:"
+                // prefix still present.
                 return strValue; // Return as-is if parsing fails
             }
         }

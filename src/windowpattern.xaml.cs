@@ -82,20 +82,20 @@ namespace ePub_Quick_Rename_Tool_WPF
         /// </summary>
         private void AdjustButtonSts()
         {
-            string str = "";
+            string str = ";";
             foreach (Control btn in pnPattern.Children)
             {
                 // Length over three separates field names from one-character separators, which may
                 // repeat.
-                if ((btn as Button).Content.ToString().Length > 3) str += (btn as Button).Content?.ToString() + "; " ;
+                if ((btn as Button).Content.ToString().Length > 3) str += (btn as Button).Content?.ToString() + ";" ;
             }
 
             foreach (Control control in pnElements.Children)
             {
                 Button btn = control as Button;
-                // Substring match, so "Series number" in the pattern also disables "Series";
-                // "Published" never contains "Year".
-                if(btn!=null) btn.IsEnabled = (!(str.Contains(btn.Content.ToString())));
+                // Whole-element match between the ';' separators, so "Published - year only" in
+                // the pattern disables only its own button, not "Published".
+                if(btn!=null) btn.IsEnabled = (!(str.Contains(";" + btn.Content.ToString() + ";")));
             }
         }
 
