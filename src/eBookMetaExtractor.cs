@@ -82,16 +82,15 @@ namespace ePub_Quick_Rename_Tool_WPF
                         }
 
                         // The expected content looks like "Name; number=3": the series is the text
-                        // before ';' and the number is the text after '='. If ';' is missing,
-                        // Substring throws, and the empty catch keeps whatever SeriesNum was
-                        // already set.
+                        // before ';' (or all of it) and the number is the text after '='. Without
+                        // '=' the SeriesNum already set is kept.
                         if (it.HasAttribute("name") && it.Attributes["name"].Value == "FB2.book-info.sequence")
                         {
                             try
                             {
                                 string s = it.Attributes["content"].Value;
-                                mymeta.SeriesNum = s.Substring(s.IndexOf("=") + 1);
-                                mymeta.Series = s.Substring(0, s.IndexOf(";"));
+                                if (s.Contains("=")) mymeta.SeriesNum = s.Substring(s.IndexOf("=") + 1);
+                                mymeta.Series = s.Contains(";") ? s.Substring(0, s.IndexOf(";")) : s;
 
                                 
                             }
@@ -219,6 +218,7 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
                 return mymeta;
             }
 
+            string publisher = "";
             // Read each EXTH record: each has 4 bytes type, 4 bytes length, then data
             for (uint i = 0; i < recordCount; i++)
             {
@@ -266,9 +266,9 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
 
 
                     case 104: // Publisher
-                        // The publisher fills Description only when no description record came
-                        // first. A description that arrives later is then skipped.
-                        if (string.IsNullOrEmpty(mymeta.Description)) mymeta.Description = value;
+                        // The publisher fills Description after the loop, only when no description
+                        // record came at all.
+                        if (string.IsNullOrEmpty(publisher)) publisher = value;
                         break;
 
                     case 105: // subject / publishing rights / etc
@@ -311,6 +311,7 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
                         // other fields can be added here as needed
                 }
             }
+            if (string.IsNullOrEmpty(mymeta.Description)) mymeta.Description = publisher;
         }
 
         // Normalize whitespace/nulls
@@ -456,9 +457,9 @@ public static epubMeta readPdfMetaData(String filename)
             if (infoRef.Success)
             {
                 string objNum = infoRef.Groups[1].Value;
-                // \b keeps object 12 from matching inside "112 0 obj". The first occurrence in the
-                // file is used, even if later updates redefine it.
-                var objMatch = Regex.Match(pdfStr, "\\b" + Regex.Escape(objNum) + "\\s+0\\s+obj\\b", RegexOptions.IgnoreCase);
+                // \b keeps object 12 from matching inside "112 0 obj". The last occurrence in the
+                // file is used, as incremental updates append the redefined object.
+                var objMatch = Regex.Match(pdfStr, "\\b" + Regex.Escape(objNum) + "\\s+0\\s+obj\\b", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
                 if (objMatch.Success)
                 {
                     int dictEnd = IndexOfIgnoreCase(pdfStr, "endobj", objMatch.Index + objMatch.Length);
@@ -595,9 +596,10 @@ public static epubMeta readPdfMetaFromCatalog(string filename)
                 // gives "12".
                 string strInfo = s.Substring(startInfo + 5, s.IndexOf("0 R", startInfo) - startInfo - 5).Trim();
 
-                var infoMatch = Regex.Match(s, "\\b" + Regex.Escape(strInfo) + "\\s+0\\s+obj\\b", RegexOptions.IgnoreCase);
+                var infoMatch = Regex.Match(s, "\\b" + Regex.Escape(strInfo) + "\\s+0\\s+obj\\b", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
                 startInfo = s.IndexOf("<<", infoMatch.Index, StringComparison.OrdinalIgnoreCase);
-                string segment = s.Substring(startInfo, s.IndexOf(">>", startInfo, StringComparison.OrdinalIgnoreCase) - startInfo + 2);
+                // No plain Info object (e.g. one in an object stream) leaves the segment empty.
+                string segment = !infoMatch.Success ? "" : s.Substring(startInfo, s.IndexOf(">>", startInfo, StringComparison.OrdinalIgnoreCase) - startInfo + 2);
                 startInfo = segment.IndexOf("/Title (", StringComparison.OrdinalIgnoreCase);
 
                 // Only the form "/Title (" with one space is found. Hex strings and nested

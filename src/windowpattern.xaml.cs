@@ -145,6 +145,11 @@ namespace ePub_Quick_Rename_Tool_WPF
         private void btnDefaultPattern_Click(object sender, RoutedEventArgs e)
         {
             pnPattern.Children.Clear();
+            // The old selection is gone with the panel's buttons.
+            selectedbtn = null;
+            btnMoveLeft.IsEnabled = false;
+            btnMoveRight.IsEnabled = false;
+            btnRemove.IsEnabled = false;
             // Same separator format as _pattern, with two literal spaces around the hyphen.
             string _defaultPattern = "Author; ;-; ;Book title";
 
