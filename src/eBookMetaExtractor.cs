@@ -52,7 +52,7 @@ namespace ePub_Quick_Rename_Tool_WPF
                     // Two titles "A" and "B" become "A B".
                     foreach (XmlElement title in doc.DocumentElement.GetElementsByTagName("dc:title")) mymeta.Title += " " + title.InnerText.Trim();
                     foreach (XmlElement author in doc.DocumentElement.GetElementsByTagName("dc:creator")) mymeta.Author += " " + author.InnerText.Trim();
-                    foreach (XmlElement title in doc.DocumentElement.GetElementsByTagName("dc:description")) mymeta.Description += " " + title.InnerText.Trim();
+                    foreach (XmlElement description in doc.DocumentElement.GetElementsByTagName("dc:description")) mymeta.Description += " " + description.InnerText.Trim();
                     if (doc.DocumentElement.GetElementsByTagName("dc:date").Count > 0)
                     {
                         string p = doc.DocumentElement.GetElementsByTagName("dc:date")[0].InnerText.Trim();
@@ -160,7 +160,7 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
             // First record offset at offset 78..81 (4 bytes, big endian)
             fs.Seek(78, SeekOrigin.Begin);
             uint offsetFirstRecord = ReadUInt32BE(br);
-            if ((long)offsetFirstRecord >= fs.Length)
+            if (offsetFirstRecord >= fs.Length)
             {
                 mymeta.Error = "Invalid record offset.";
                 return mymeta;
@@ -180,7 +180,7 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
             string mobiIdentifier = ReadAscii(br, 4);
             if (mobiIdentifier != "MOBI")
             {
-                // Not fatal: some files may not have MOBI at this location, but typically AZW3 does.
+                // Some files may not have MOBI at this location, but typically AZW3 does.
                 mymeta.Error = "MOBI header not found at expected location.";
                 return mymeta;
             }
@@ -207,9 +207,8 @@ public static epubMeta readAzw3HeaderMetaData(string filename)
 
             uint exthHeaderLength = ReadUInt32BE(br);
             uint recordCount = ReadUInt32BE(br);
-            long exthDataStart = fs.Position; // beginning of EXTH records
             // The EXTH length covers its own 12-byte header, so the data ends at exthStart +
-            // length, not at exthDataStart + length.
+            // length.
             long exthDataEnd = exthStart + exthHeaderLength;
 
             if (exthDataEnd > fs.Length)
@@ -355,8 +354,8 @@ private static string ReadAscii(BinaryReader br, int length)
 }
 
 /// <summary>
-/// Decoding.GetString with the default UTF8 encoding replaces invalid bytes instead of throwing, so
-/// the code page 1252 and ASCII paths are normally never reached.
+/// Encoding.UTF8.GetString replaces invalid bytes instead of throwing, so the code page 1252 and
+/// ASCII paths are normally never reached.
 /// </summary>
 private static string DecodeExthString(byte[] data)
 {
@@ -446,11 +445,7 @@ public static epubMeta readPdfMetaData(String filename)
 
         if (infoRefPos >= 0)
         {
-            int trailerEnd = IndexOfIgnoreCase(pdfStr, "startxref", infoRefPos);
-            if (trailerEnd < 0) trailerEnd = Math.Min(infoRefPos + 1024, pdfStr.Length - 1);
-
-            // Only the 2048 characters after "trailer" are searched, so trailerEnd does not limit
-            // the search.
+            // Only the 2048 characters after "trailer" are searched.
             string trailerSegment = pdfStr.Substring(infoRefPos, Math.Min(2048, pdfStr.Length - infoRefPos));
             var infoRef = Regex.Match(trailerSegment, "/Info\\s+(\\d+)\\s+0\\s+R", RegexOptions.IgnoreCase);
 
@@ -570,7 +565,7 @@ private static string ParseDate(string strValue)
 
 
 /// <summary>
-/// Reads Title and Author as literal strings from the first /Info object. If both are empty, it
+/// Reads Title and Author as literal strings from the last /Info object. If both are empty, it
 /// falls back to the XMP stream referenced by the catalog's /Metadata. Later XMP objects with the
 /// same number overwrite earlier values.
 /// </summary>
@@ -827,8 +822,7 @@ public static  epubMeta readPdfCatalogMetadata(string filename)
                 continue;
             }
 
-            // Determine objNum and object segment
-            string objNum = cur.Groups[1].Value;
+            // Determine the object segment
             int objStart = cur.Index;
             int objEnd = IndexOfIgnoreCase(s, "endobj", objStart);
             if (objEnd <= objStart)
@@ -1048,12 +1042,9 @@ private static string ExtractXmlInnerText(XmlElement node)
                 if (hex.Length % 2 == 1) hex = "0" + hex;
                 try
                 {
-                    byte[] bytes = System.Linq.Enumerable.ToArray(
-         System.Linq.Enumerable.Select(
-             System.Linq.Enumerable.Range(0, hex.Length / 2),
-             i => Convert.ToByte(hex.Substring(i * 2, 2), 16)));
+                    byte[] bytes = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
 
-                    // Graphic strings UTF-16BE typically start with BOM 0xFE 0xFF
+                    // Text strings in UTF-16BE typically start with BOM 0xFE 0xFF
                     if (bytes.Length >= 2 && bytes[0] == 0xFE && bytes[1] == 0xFF)
                     {
                         return System.Text.Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2).Trim('\0').Trim();
