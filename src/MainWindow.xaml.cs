@@ -323,10 +323,7 @@ namespace ePub_Quick_Rename_Tool_WPF
 
         private string getNewName(epubMeta meta)
         {
-            string author = "";
-            string title = meta.Title;
-
-            author = meta.Author;
+            string author = meta.Author;
             if (!author.Equals(""))
             { 
                 // Abbreviation splits the author on spaces; empty entries are dropped so double

@@ -55,14 +55,14 @@ namespace ePub_Quick_Rename_Tool_WPF
                     // Braces are removed so that stored tokens like "{Author}" load as the plain
                     // element name.
                     Button btn = new Button() { Content = s.Replace("{", "").Replace("}", ""), Margin = new Thickness(2, 0, 2, 0), Background= Brushes.White, Height = 24, BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Colors.LightGray), Padding = new Thickness(4,1,4,1) };
-                    btn.Click += Btn1_Click;
+                    btn.Click += PatternButton_Click;
                     pnPattern.Children.Add(btn);
                 }
             }
             AdjustButtonSts();
         }
 
-        private void Btn1_Click(object sender, EventArgs e)
+        private void PatternButton_Click(object sender, EventArgs e)
         {
             foreach (Control btn in pnPattern.Children)
             {
@@ -137,7 +137,7 @@ namespace ePub_Quick_Rename_Tool_WPF
             Button btn = sender as Button;
             // The palette shows "space" but the pattern stores a literal space.
             Button btn1 = new Button() { Content = btn.Content.ToString()=="space"? " ": btn.Content, Margin = new Thickness(2, 0, 2, 0), Background = Brushes.White, Height = 24, BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Colors.LightGray), Padding = new Thickness(4, 1, 4, 1) };
-            btn1.Click += Btn1_Click;
+            btn1.Click += PatternButton_Click;
             pnPattern.Children.Add(btn1);
             AdjustButtonSts();
         }
@@ -157,7 +157,7 @@ namespace ePub_Quick_Rename_Tool_WPF
             foreach (string s in str)
             {
                 Button btn = new Button() { Content = s.Replace("{", "").Replace("}", ""), Margin = new Thickness(2, 0, 2, 0), Background = Brushes.White, Height = 24, BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Colors.LightGray), Padding = new Thickness(4, 1, 4, 1) };
-                btn.Click += Btn1_Click;
+                btn.Click += PatternButton_Click;
                 pnPattern.Children.Add(btn);
             }
             AdjustButtonSts();
